@@ -1,5 +1,3 @@
-using NationalInstruments.Config.Controls;
-using NationalInstruments.Web.WebServerConfig.Resources;
 using NationalInstruments.Web.WebServerConfig.ViewModels;
 using NationalInstruments.WIF.Utils;
 using ni.auth.client;

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.IO;
 
-using NationalInstruments.Config;
 using NationalInstruments.Web.WebServerConfig.Models;
 
 namespace NationalInstruments.Web.WebServerConfig.ViewModels

@@ -1,0 +1,17 @@
+// Stand-in for Silverlight's System.Windows.Controls.Button; PerformClick lets a host or test click it.
+using System;
+using System.Windows.Controls.Primitives;
+
+namespace System.Windows.Controls
+{
+    public class Button : ButtonBase
+    {
+        /// <summary>
+        /// Raises Click, whether or not the button is enabled.
+        /// </summary>
+        public void PerformClick()
+        {
+            OnClick();
+        }
+    }
+}

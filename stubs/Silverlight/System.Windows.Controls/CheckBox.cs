@@ -1,0 +1,10 @@
+// Stand-in for Silverlight's System.Windows.Controls.CheckBox: a toggle button.
+using System;
+using System.Windows.Controls.Primitives;
+
+namespace System.Windows.Controls
+{
+    public class CheckBox : ToggleButton
+    {
+    }
+}
