@@ -44,19 +44,12 @@ namespace WebServerConfig.Stubs.Server
 
         #region Public state
 
-        public bool SslInstalled
-        {
-            get { lock (_lock) { return _sslInstalled; } }
-            set { lock (_lock) { _sslInstalled = value; } }
-        }
-
         /// <summary>
         /// The id of the application server listed with '+'.
         /// </summary>
         public string EnabledApplicationServer
         {
             get { lock (_lock) { return _enabledApplicationServer; } }
-            set { lock (_lock) { _enabledApplicationServer = value; } }
         }
 
         /// <summary>
@@ -78,19 +71,16 @@ namespace WebServerConfig.Stubs.Server
         public string AccessId
         {
             get { lock (_lock) { return _accessId; } }
-            set { lock (_lock) { _accessId = value; } }
         }
 
         public string SecretId
         {
             get { lock (_lock) { return _secretId; } }
-            set { lock (_lock) { _secretId = value; } }
         }
 
         public int WindowSeconds
         {
             get { lock (_lock) { return _windowSeconds; } }
-            set { lock (_lock) { _windowSeconds = value; } }
         }
 
         /// <summary>
@@ -99,7 +89,6 @@ namespace WebServerConfig.Stubs.Server
         public byte[] EncryptKey
         {
             get { lock (_lock) { return _encryptKey; } }
-            set { lock (_lock) { _encryptKey = value; } }
         }
 
         /// <summary>

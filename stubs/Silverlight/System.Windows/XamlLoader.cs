@@ -103,7 +103,6 @@ namespace System.Windows
             Panel panel = parent as Panel;
             ItemsControl items = parent as ItemsControl;
             ContentControl content = parent as ContentControl;
-            UserControl user = parent as UserControl;
             if (panel != null)
             {
                 panel.Children.Add((UIElement)child);
@@ -115,10 +114,6 @@ namespace System.Windows
             else if (content != null && content.Content == null)
             {
                 content.Content = child;
-            }
-            else if (user != null && user.Content == null)
-            {
-                user.Content = (UIElement)child;
             }
             else
             {
