@@ -144,6 +144,15 @@ namespace WebServerConfig.Tests
                     c._vhPortTextBox.Text = "8081";
                     Assert.Equal("NewVirtualHost_1", second.Name);
                     Assert.Equal(8082, second.Port);
+
+                    // A removed host's name and port stay taken until the change is applied.
+                    c._vhListBox.SelectedItem = settings.VirtualHosts[0];
+                    c._removeVirtualHostButton.PerformClick();
+                    Assert.Equal(StringLibrary.VirtualHostPortAlreadyInUseErrorMessage,
+                        Assert.Throws<ArgumentException>(() => second.Port = 8081).Message);
+                    c._addVirtualHostButton.PerformClick();
+                    Assert.Equal("NewVirtualHost_2", settings.VirtualHosts[1].Name);
+                    Assert.Equal(8083, settings.VirtualHosts[1].Port);
                 });
             }
         }
