@@ -26,6 +26,8 @@ namespace WebServerConfig.Stubs.Server
         private int _nextHandle = 1;
         private bool _sslInstalled = true;
         private string _enabledApplicationServer = "Application";
+        private readonly string _defaultAccessId = NewKeyId();
+        private readonly string _defaultSecretId = NewKeyId();
         private string _accessId;
         private string _secretId;
         private int _windowSeconds = 3600;
@@ -38,8 +40,8 @@ namespace WebServerConfig.Stubs.Server
             _servers.Add(NewServer("System", 3580, false));
             _servers.Add(NewServer("Application", 8080, true));
             _servers.Add(NewServer("Application64", 8001, false));
-            _accessId = NewKeyId();
-            _secretId = NewKeyId();
+            _accessId = _defaultAccessId;
+            _secretId = _defaultSecretId;
         }
 
         #region Public state
@@ -546,8 +548,10 @@ namespace WebServerConfig.Stubs.Server
             {
                 throw new ServiceError(400, "The encrypted key could not be decrypted: " + e.Message);
             }
-            _accessId = values[0];
-            _secretId = values[1];
+            // The app's two placeholders ask for the service's default keys, the ones it started with.
+            bool defaults = values[0] == "DEFAULT_ACCESS_ID_PLACEHOLDER" && values[1] == "DEFAULT_SECRET_ID_PLACEHOLDER";
+            _accessId = defaults ? _defaultAccessId : values[0];
+            _secretId = defaults ? _defaultSecretId : values[1];
             _windowSeconds = window;
             return Reply.Empty();
         }

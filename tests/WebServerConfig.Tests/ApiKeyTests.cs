@@ -21,6 +21,7 @@ namespace WebServerConfig.Tests
             using (var s = new Session())
             {
                 var c = s.Control;
+                string startAccessId = s.Service.AccessId, startSecretId = s.Service.SecretId;
                 string accessId = null, secretId = null;
                 s.Ui(() =>
                 {
@@ -54,8 +55,17 @@ namespace WebServerConfig.Tests
                     Assert.False(c._revertToDefaultKeysBtn.IsEnabled);
                     c._applyKeysBtn.PerformClick();
                 });
-                s.Until(() => s.Service.AccessId == "DEFAULT_ACCESS_ID_PLACEHOLDER", "the placeholders on the service");
-                Assert.Equal("DEFAULT_SECRET_ID_PLACEHOLDER", s.Service.SecretId);
+                s.Until(() => s.Service.AccessId == startAccessId && !c._applyKeysBtn.IsEnabled, "the default keys on the service");
+                Assert.Equal(startSecretId, s.Service.SecretId);
+
+                s.Restart(Session.Administrator);
+                c = s.Control;
+                s.Ui(() =>
+                {
+                    Assert.Equal(startAccessId, c._accessId.Text);
+                    Assert.Equal(startSecretId, c._secretId.Text);
+                    Assert.True(c._wsAPIKeysTab.IsEnabled);
+                });
             }
         }
 
