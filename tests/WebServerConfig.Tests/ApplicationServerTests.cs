@@ -50,13 +50,14 @@ namespace WebServerConfig.Tests
                 var settings = s.Servers.ApplicationWebServerSettings;
                 s.Ui(() =>
                 {
+                    Assert.False(c._applicationApplyButton.IsEnabled);
                     c._applicationPortTextBox.Text = "8090";
                     c._applicationEnabledCheckbox.IsChecked = false;
                 });
-                s.Until(() => settings.ValidConfigChanges, "the settings to be dirty");
+                s.Until(() => c._applicationApplyButton.IsEnabled, "Apply to be enabled by the changes");
                 s.Ui(() => c._applicationApplyButton.PerformClick());
 
-                s.Until(() => s.Shown(StringLibrary.RestartSystemMessage) && !settings.ValidConfigChanges, "the restart message");
+                s.Until(() => s.Shown(StringLibrary.RestartSystemMessage) && !c._applicationApplyButton.IsEnabled, "the restart message");
                 Assert.Equal(8090, s.Service.GetServer("Application").Port);
                 Assert.False(s.Service.GetServer("Application").Enabled);
                 Assert.False(s.Ui(() => settings.IsEnabledChanged));
@@ -78,9 +79,15 @@ namespace WebServerConfig.Tests
                     Assert.Equal(StringLibrary.VirtualHostPortOutOfRangeErrorMessage,
                         Assert.Throws<ArgumentException>(() => settings.Port = 0).Message);
 
-                    // Typed into the bound box, a refused port leaves the settings as they were.
+                    s.Control._applicationPortTextBox.Text = "8090";
+                });
+                s.Until(() => s.Control._applicationApplyButton.IsEnabled, "Apply to be enabled by the change");
+                s.Ui(() =>
+                {
+                    // Typed into the bound box, a refused port leaves the port as it was and disables Apply.
                     s.Control._applicationPortTextBox.Text = "3580";
-                    Assert.Equal(8080, settings.Port);
+                    Assert.Equal(8090, settings.Port);
+                    Assert.False(s.Control._applicationApplyButton.IsEnabled);
                 });
             }
         }
@@ -99,8 +106,9 @@ namespace WebServerConfig.Tests
                     Assert.Equal(new[] { "NewVirtualHost", "NewVirtualHost_1" }, settings.VirtualHosts.Select(h => h.Name));
                     Assert.Equal(new[] { 8081, 8082 }, settings.VirtualHosts.Select(h => h.Port));
                     Assert.Same(settings.VirtualHosts[1], c._vhListBox.SelectedItem);
-                    c._applicationApplyButton.PerformClick();
                 });
+                s.Until(() => c._applicationApplyButton.IsEnabled, "Apply to be enabled by the new hosts");
+                s.Ui(() => c._applicationApplyButton.PerformClick());
                 s.Until(() => s.Service.GetServer("Application").VirtualHosts.Count == 2, "both hosts on the service");
                 s.Until(() => !settings.ValidConfigChanges, "the changes to be posted");
 
@@ -109,8 +117,9 @@ namespace WebServerConfig.Tests
                     c._vhListBox.SelectedItem = settings.VirtualHosts[0];
                     c._removeVirtualHostButton.PerformClick();
                     Assert.Null(c._vhListBox.SelectedItem);
-                    c._applicationApplyButton.PerformClick();
                 });
+                s.Until(() => c._applicationApplyButton.IsEnabled, "Apply to be enabled by the removal");
+                s.Ui(() => c._applicationApplyButton.PerformClick());
                 s.Until(() => s.Service.GetServer("Application").VirtualHosts.Count == 1, "the removal on the service");
                 var host = s.Service.GetServer("Application").VirtualHosts.Single();
                 Assert.Equal("NewVirtualHost_1", host.Name);

@@ -156,11 +156,13 @@ namespace WebServerConfig.Tests
                 var cert = s.CreateCertificate("System Cert");
                 s.Ui(() =>
                 {
+                    Assert.False(c._systemApplyButton.IsEnabled);
                     c._systemWebServerSSLEnabledCheckbox.IsChecked = true;
                     Assert.True(c._systemCertComboBox.IsEnabled);
                     c._systemCertComboBox.SelectedItem = cert;
-                    c._systemApplyButton.PerformClick();
                 });
+                s.Until(() => c._systemApplyButton.IsEnabled, "Apply to be enabled by the SSL box");
+                s.Ui(() => c._systemApplyButton.PerformClick());
                 s.Until(() => s.Shown(StringLibrary.RestartSystemMessage), "the restart message");
                 var host = s.Service.GetServer("System").VirtualHosts.Single();
                 Assert.Equal(3581, host.Port);
@@ -176,11 +178,9 @@ namespace WebServerConfig.Tests
 
                 // Unchecked and applied, the host is sent for removal.
                 MessageBox.ClearShown();
-                s.Ui(() =>
-                {
-                    c._systemWebServerSSLEnabledCheckbox.IsChecked = false;
-                    c._systemApplyButton.PerformClick();
-                });
+                s.Ui(() => c._systemWebServerSSLEnabledCheckbox.IsChecked = false);
+                s.Until(() => c._systemApplyButton.IsEnabled, "Apply to be enabled by the SSL box");
+                s.Ui(() => c._systemApplyButton.PerformClick());
                 s.Until(() => s.Shown(StringLibrary.RestartSystemMessage), "the restart message");
                 Assert.Empty(s.Service.GetServer("System").VirtualHosts);
             }

@@ -7,11 +7,14 @@ namespace System.Windows.Controls
     public class Button : ButtonBase
     {
         /// <summary>
-        /// Raises Click, whether or not the button is enabled.
+        /// Raises Click if the button is enabled, as a person's click does.
         /// </summary>
         public void PerformClick()
         {
-            OnClick();
+            if (IsEnabled)
+            {
+                OnClick();
+            }
         }
     }
 }
