@@ -54,8 +54,7 @@ namespace WebServerConfig.Tests
                     c._applicationPortTextBox.Text = "8090";
                     c._applicationEnabledCheckbox.IsChecked = false;
                 });
-                s.Until(() => c._applicationApplyButton.IsEnabled, "Apply to be enabled by the changes");
-                s.Ui(() => c._applicationApplyButton.PerformClick());
+                s.ClickOnceEnabled(c._applicationApplyButton, "Apply to be enabled by the changes");
 
                 s.Until(() => s.Shown(StringLibrary.RestartSystemMessage) && !c._applicationApplyButton.IsEnabled, "the restart message");
                 Assert.Equal(8090, s.Service.GetServer("Application").Port);
@@ -107,8 +106,7 @@ namespace WebServerConfig.Tests
                     Assert.Equal(new[] { 8081, 8082 }, settings.VirtualHosts.Select(h => h.Port));
                     Assert.Same(settings.VirtualHosts[1], c._vhListBox.SelectedItem);
                 });
-                s.Until(() => c._applicationApplyButton.IsEnabled, "Apply to be enabled by the new hosts");
-                s.Ui(() => c._applicationApplyButton.PerformClick());
+                s.ClickOnceEnabled(c._applicationApplyButton, "Apply to be enabled by the new hosts");
                 s.Until(() => s.Service.GetServer("Application").VirtualHosts.Count == 2, "both hosts on the service");
                 s.Until(() => !settings.ValidConfigChanges, "the changes to be posted");
 
@@ -118,8 +116,7 @@ namespace WebServerConfig.Tests
                     c._removeVirtualHostButton.PerformClick();
                     Assert.Null(c._vhListBox.SelectedItem);
                 });
-                s.Until(() => c._applicationApplyButton.IsEnabled, "Apply to be enabled by the removal");
-                s.Ui(() => c._applicationApplyButton.PerformClick());
+                s.ClickOnceEnabled(c._applicationApplyButton, "Apply to be enabled by the removal");
                 s.Until(() => s.Service.GetServer("Application").VirtualHosts.Count == 1, "the removal on the service");
                 var host = s.Service.GetServer("Application").VirtualHosts.Single();
                 Assert.Equal("NewVirtualHost_1", host.Name);

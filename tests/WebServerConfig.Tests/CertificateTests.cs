@@ -161,8 +161,7 @@ namespace WebServerConfig.Tests
                     Assert.True(c._systemCertComboBox.IsEnabled);
                     c._systemCertComboBox.SelectedItem = cert;
                 });
-                s.Until(() => c._systemApplyButton.IsEnabled, "Apply to be enabled by the SSL box");
-                s.Ui(() => c._systemApplyButton.PerformClick());
+                s.ClickOnceEnabled(c._systemApplyButton, "Apply to be enabled by the SSL box");
                 s.Until(() => s.Shown(StringLibrary.RestartSystemMessage), "the restart message");
                 var host = s.Service.GetServer("System").VirtualHosts.Single();
                 Assert.Equal(3581, host.Port);
@@ -179,8 +178,7 @@ namespace WebServerConfig.Tests
                 // Unchecked and applied, the host is sent for removal.
                 MessageBox.ClearShown();
                 s.Ui(() => c._systemWebServerSSLEnabledCheckbox.IsChecked = false);
-                s.Until(() => c._systemApplyButton.IsEnabled, "Apply to be enabled by the SSL box");
-                s.Ui(() => c._systemApplyButton.PerformClick());
+                s.ClickOnceEnabled(c._systemApplyButton, "Apply to be enabled by the SSL box");
                 s.Until(() => s.Shown(StringLibrary.RestartSystemMessage), "the restart message");
                 Assert.Empty(s.Service.GetServer("System").VirtualHosts);
             }

@@ -94,6 +94,15 @@ namespace WebServerConfig.Tests
         }
 
         /// <summary>
+        /// Waits until the button is enabled, as a person would, then clicks it.
+        /// </summary>
+        public void ClickOnceEnabled(Button button, string what)
+        {
+            Until(() => button.IsEnabled, what);
+            Ui(() => button.PerformClick());
+        }
+
+        /// <summary>
         /// Gives work that should not happen the time to happen.
         /// </summary>
         public void Settle()
