@@ -456,7 +456,7 @@ namespace NationalInstruments.Web.WebServerConfig
                     // A BadRequest while not logged in is treated as a stale encrypt key. Pushing
                     // the marker, then the fetch, then the refresh makes the stack run the
                     // refresh, retry the fetch once, and then reach the marker.
-                    if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.BadRequest &&
+                    if (e.Response != null && ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.BadRequest &&
                         !_authClient.LoggedIn)
                     {
                         if (seq.Operations.Count == 0 || seq.Operations.Peek() != _getWSAPIKeyNoRetryMarker)
@@ -950,7 +950,7 @@ namespace NationalInstruments.Web.WebServerConfig
                             {
                                 // Same single retry as GetWSAPIKey: refresh the encrypt key,
                                 // repeat the save, then stop at the marker.
-                                if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.BadRequest && 
+                                if (e.Response != null && ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.BadRequest && 
                                     !_authClient.LoggedIn)
                                 {
                                     if (seq.Operations.Count == 0 || seq.Operations.Peek() != _setWSAPIKeyNoRetryMarker)
@@ -965,7 +965,7 @@ namespace NationalInstruments.Web.WebServerConfig
                                 this.Dispatcher.BeginInvoke(delegate
                                 {
                                     MessageBox.Show(string.Format(StringLibrary.WSAPIKeySetErrorDialogText,
-                                        ((HttpWebResponse)e.Response).StatusCode, ((HttpWebResponse)e.Response).StatusCode),
+                                        (e.Response as HttpWebResponse)?.StatusCode, (e.Response as HttpWebResponse)?.StatusCode),
                                         StringLibrary.WSAPIKeySetErrorDialogTitle, MessageBoxButton.OK);
                                 });
                             }
@@ -975,7 +975,7 @@ namespace NationalInstruments.Web.WebServerConfig
                     {
                         this.Dispatcher.BeginInvoke(delegate {
                             MessageBox.Show(string.Format(StringLibrary.WSAPIKeySetErrorDialogText,
-                                ((HttpWebResponse)e.Response).StatusCode, ((HttpWebResponse)e.Response).StatusCode),
+                                (e.Response as HttpWebResponse)?.StatusCode, (e.Response as HttpWebResponse)?.StatusCode),
                                 StringLibrary.WSAPIKeySetErrorDialogTitle, MessageBoxButton.OK);
                         });
                     }

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Globalization;
 using System.Collections.ObjectModel;
 using System.Windows.Threading;
+using System.Windows.Browser;
 using ni.auth.client;
 
 
@@ -537,10 +538,11 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         private void ParseFullInfo(String result)
         {
             // The reply is key=value lines followed by a PEM block. CertificateText runs from the
-            // BEGIN marker up to, but not including, the last "END".
+            // BEGIN marker through the last END marker.
             int CertStart = result.IndexOf("-----BEGIN CERTIFICATE-----");
             string cert = result.Substring(CertStart);
-            cert = cert.Substring(0, cert.LastIndexOf("END"));
+            string certEnd = "-----END CERTIFICATE-----";
+            cert = cert.Substring(0, cert.LastIndexOf(certEnd) + certEnd.Length);
             this.CertificateText = cert.Trim();
 
             // The header is everything before the PEM marker, minus the one character just before
@@ -608,9 +610,13 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                     }
                     else if (field == "SerialNumber")
                     {
-                        // The serial number must fit in an Int32, otherwise int.Parse throws
-                        // OverflowException.
-                        this.SerialNumber = int.Parse(value, NumberStyles.Integer, CultureInfo.InvariantCulture);
+                        // A serial number that does not fit in an Int32 leaves the earlier value in
+                        // place.
+                        int serialNumber;
+                        if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out serialNumber))
+                        {
+                            this.SerialNumber = serialNumber;
+                        }
                     }
                     else if (field == "NotBefore")
                     {
@@ -644,13 +650,14 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
 
         public string SerializeCertificateForPOST()
         {
-            string body = "CommonName=" + this.CommonName + "&";
-            body += "CountryName=" + this.CountryName + "&";
-            body += "StateOrProvinceName=" + this.StateName + "&";
-            body += "LocalityName=" + this.LocalityName + "&";
-            body += "OrganizationName=" + this.OrganizationName + "&";
-            body += "OrganizationalUnitName=" + this.OrganizationalUnitName + "&";
-            body += "SubjectAltName=" + this.SubjectAltName + "&";
+            // Each value is form-encoded, so '&', '=' and '%' in it stay part of the value.
+            string body = "CommonName=" + HttpUtility.UrlEncode(this.CommonName) + "&";
+            body += "CountryName=" + HttpUtility.UrlEncode(this.CountryName) + "&";
+            body += "StateOrProvinceName=" + HttpUtility.UrlEncode(this.StateName) + "&";
+            body += "LocalityName=" + HttpUtility.UrlEncode(this.LocalityName) + "&";
+            body += "OrganizationName=" + HttpUtility.UrlEncode(this.OrganizationName) + "&";
+            body += "OrganizationalUnitName=" + HttpUtility.UrlEncode(this.OrganizationalUnitName) + "&";
+            body += "SubjectAltName=" + HttpUtility.UrlEncode(this.SubjectAltName) + "&";
             // ValidForDays counts whole days, truncated. The constructor defaults give 120. The
             // body ends with CRLF rather than '&'.
             body += "ValidForDays=" + (this.NotAfter - this.NotBefore).Days.ToString() + "\r\n";

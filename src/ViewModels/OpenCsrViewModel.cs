@@ -5,6 +5,7 @@ using System.IO;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows.Threading;
+using System.Windows.Browser;
 using ni.auth.client;
 
 namespace NationalInstruments.Web.WebServerConfig.ViewModels
@@ -294,15 +295,15 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
 
         /// <summary>
         /// The response holds name=value lines, then the PEM request. The BEGIN marker must be
-        /// present. CsrText runs from that marker up to, but not including, the last "END" in the
-        /// response.
+        /// present. CsrText runs from that marker through the last END marker in the response.
         /// </summary>
         private void ParseFullInfo(String result)
         {
             // Full text representation is here
             int csrTextStart = result.IndexOf("-----BEGIN CERTIFICATE REQUEST-----");
             string fullCsr = result.Substring(csrTextStart);
-            fullCsr = fullCsr.Substring(0, fullCsr.LastIndexOf("END"));
+            string csrTextEnd = "-----END CERTIFICATE REQUEST-----";
+            fullCsr = fullCsr.Substring(0, fullCsr.LastIndexOf(csrTextEnd) + csrTextEnd.Length);
             CsrText = fullCsr.Trim();
 
             // Info out parameters are here
@@ -345,19 +346,20 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         }
 
         /// <summary>
-        /// Builds the form body. Example: CommonName "a", CountryName "US" and the rest empty give
+        /// Builds the form body, each value form-encoded. Example: CommonName "a", CountryName "US"
+        /// and the rest empty give
         /// "CommonName=a&amp;CountryName=US&amp;StateOrProvinceName=&amp;LocalityName=&amp;OrganizationName=&amp;OrganizationalUnitName=&amp;SubjectAltName="
         /// plus CRLF.
         /// </summary>
         public string SerializeCsrForPOST()
         {
-            string newPostResult = "CommonName=" + CommonName + "&";
-            newPostResult += "CountryName=" + CountryName + "&";
-            newPostResult += "StateOrProvinceName=" + StateName + "&";
-            newPostResult += "LocalityName=" + LocalityName + "&";
-            newPostResult += "OrganizationName=" + OrganizationName + "&";
-            newPostResult += "OrganizationalUnitName=" + OrganizationalUnitName + "&";
-            newPostResult += "SubjectAltName=" + SubjectAltName + "\r\n";
+            string newPostResult = "CommonName=" + HttpUtility.UrlEncode(CommonName) + "&";
+            newPostResult += "CountryName=" + HttpUtility.UrlEncode(CountryName) + "&";
+            newPostResult += "StateOrProvinceName=" + HttpUtility.UrlEncode(StateName) + "&";
+            newPostResult += "LocalityName=" + HttpUtility.UrlEncode(LocalityName) + "&";
+            newPostResult += "OrganizationName=" + HttpUtility.UrlEncode(OrganizationName) + "&";
+            newPostResult += "OrganizationalUnitName=" + HttpUtility.UrlEncode(OrganizationalUnitName) + "&";
+            newPostResult += "SubjectAltName=" + HttpUtility.UrlEncode(SubjectAltName) + "\r\n";
 
             return newPostResult;
         }

@@ -58,14 +58,14 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
 
             IsEnabled = true;
 
-            // With no hosts, SSL is off. With hosts but none matching, SSLEnabled keeps its
-            // earlier value.
+            // With no hosts, or none matching, SSL is off.
             if (model.VirtualHost == null || model.VirtualHost.Length == 0)
             {
                 SSLEnabled = false;
             }
             else
             {
+                SSLEnabled = false;
                 foreach (var virtualHost in model.VirtualHost)
                 {
                     // The first SSL-enabled host on 3581 wins. The loop stops there whether or not

@@ -40,7 +40,8 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                 // with hosts on 8081 and 8082 and 8081 first, 8082 is taken, so 8083 is used.
                 port = Parent.VirtualHosts[0].Port + 1;
             }
-            while (Parent.DoesVirtualHostExist(port) || Parent.IsVirtualHostRemoved(port))
+            // The parent's own port and 3580 are skipped too, as the Port setter refuses them.
+            while (Parent.DoesVirtualHostExist(port) || Parent.IsVirtualHostRemoved(port) || Parent.Port == port || 3580 == port)
                 ++port;
             Port = port;
             SSLEnabled = false;

@@ -243,7 +243,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         public void Init()
         {
             // The three requests are issued at once and complete in no fixed order. This catch
-            // only covers errors raised while issuing them, not failures inside their callbacks.
+            // only covers errors raised while issuing them; their callbacks report their own.
             try
             {
                 GetSSLState();
@@ -264,7 +264,16 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
             WebRequest sslStateRequest = _authClient.CreateWebRequest(new Uri(App.HttpScheme + App.ServerIP + "/LVWSSysAdmin/SSLInstalled"));
             sslStateRequest.BeginGetResponse(delegate(IAsyncResult asyncResult)
             {
-                WebResponse response = sslStateRequest.EndGetResponse(asyncResult);
+                WebResponse response;
+                try
+                {
+                    response = sslStateRequest.EndGetResponse(asyncResult);
+                }
+                catch (WebException webException)
+                {
+                    HandleWebException(webException);
+                    return;
+                }
                 Stream responseStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(responseStream);
 
@@ -315,7 +324,16 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                 new Uri(App.HttpScheme + App.ServerIP + "/LVWSSysAdmin/WebServers"));
             installedWebServersRequest.BeginGetResponse(delegate(IAsyncResult asyncResult)
             {
-                WebResponse response = installedWebServersRequest.EndGetResponse(asyncResult);
+                WebResponse response;
+                try
+                {
+                    response = installedWebServersRequest.EndGetResponse(asyncResult);
+                }
+                catch (WebException webException)
+                {
+                    HandleWebException(webException);
+                    return;
+                }
                 Stream responseStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(responseStream);
                 string responseString = sr.ReadToEnd();
@@ -475,7 +493,15 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                 WebRequest configRequest = _authClient.CreateWebRequest(new Uri(App.HttpScheme + App.ServerIP + "/LVWSSysAdmin/WebServers/System/Config"));
                 configRequest.BeginGetResponse(delegate(IAsyncResult asyncResult)
                 {
-                    response = configRequest.EndGetResponse(asyncResult);
+                    try
+                    {
+                        response = configRequest.EndGetResponse(asyncResult);
+                    }
+                    catch (WebException webException)
+                    {
+                        HandleWebException(webException);
+                        return;
+                    }
                     responseStream = response.GetResponseStream();
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(Models.WebServerConfigModel));
                     Models.WebServerConfigModel model = xmlSerializer.Deserialize(responseStream) as Models.WebServerConfigModel;

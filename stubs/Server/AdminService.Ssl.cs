@@ -94,7 +94,7 @@ namespace WebServerConfig.Stubs.Server
                 new BigInteger(certificate.SerialNumberBytes.Span, true, true).ToString(CultureInfo.InvariantCulture));
             AppendLine(text, "NotBefore", certificate.NotBefore.ToUniversalTime().ToString(DateFormat, CultureInfo.InvariantCulture));
             AppendLine(text, "NotAfter", certificate.NotAfter.ToUniversalTime().ToString(DateFormat, CultureInfo.InvariantCulture));
-            text.Append(state.Pem).Append("\r\nEND\r\n");
+            text.Append(state.Pem).Append("\r\n");
             return Reply.Text(text.ToString());
         }
 
@@ -181,7 +181,7 @@ namespace WebServerConfig.Stubs.Server
             AppendLine(text, "CommonName", ReadName(state.Request.SubjectName, "2.5.4.3"));
             AppendLine(text, "Filename", RequestPath(state));
             AppendSubject(text, state.Request.SubjectName, state.Request.CertificateExtensions);
-            text.Append(state.Pem).Append("\r\nEND\r\n");
+            text.Append(state.Pem).Append("\r\n");
             return Reply.Text(text.ToString());
         }
 
@@ -231,7 +231,7 @@ namespace WebServerConfig.Stubs.Server
             {
                 throw new ServiceError(400, "The body carries no CertificateFile");
             }
-            string pem = WebUtility.UrlDecode(fields["CertificateFile"]);
+            string pem = fields["CertificateFile"];
 
             X509Certificate2 certificate;
             try
@@ -394,7 +394,7 @@ namespace WebServerConfig.Stubs.Server
 
         /// <summary>
         /// Splits the body as the app writes it: pairs joined by '&', name and value at the first
-        /// '=', values taken raw; the trailing CRLF is dropped.
+        /// '=', values form-decoded; the trailing CRLF is dropped.
         /// </summary>
         private static Dictionary<string, string> ParseForm(string body)
         {
@@ -404,7 +404,7 @@ namespace WebServerConfig.Stubs.Server
                 int equals = pair.IndexOf('=');
                 if (equals > 0)
                 {
-                    fields[pair.Substring(0, equals)] = pair.Substring(equals + 1);
+                    fields[pair.Substring(0, equals)] = WebUtility.UrlDecode(pair.Substring(equals + 1));
                 }
             }
             return fields;

@@ -165,6 +165,22 @@ namespace WebServerConfig.Tests
         }
 
         [Fact]
+        public void KeyRequestsWithoutTheServiceAreReported()
+        {
+            using (var s = new Session())
+            {
+                var c = s.Control;
+                s.Service.Stop();
+                s.Ui(() => c._applyKeysBtn.PerformClick());
+                s.Until(() => MessageBox.Shown.Any(m => m.Caption == StringLibrary.WSAPIKeySetErrorDialogTitle), "the save's failure");
+
+                NIAuthenticator.Instance.Permissions = new[] { new Permission("SSLAdminReadCerts") };
+                NIAuthenticator.Instance.Permissions = Session.Administrator.Select(p => new Permission(p)).ToArray();
+                s.Until(() => c._accessId.Text == "" && !c._wsAPIKeysTab.IsEnabled, "the failed fetch to clear the keys");
+            }
+        }
+
+        [Fact]
         public void StaleEncryptKeyIsReplacedAndTheRequestRetried()
         {
             using (var s = new Session())

@@ -42,6 +42,18 @@ namespace WebServerConfig.Tests
         }
 
         [Fact]
+        public void StartWithoutTheServiceReportsEachFailedRequest()
+        {
+            using (var s = new Session())
+            {
+                s.Service.Stop();
+                s.Open(Session.NoPermissions);
+                s.Until(() => MessageBox.Shown.Count(m => m.Caption == StringLibrary.WebServiceErrorDialogTitle) == 3,
+                    "the SSL state, the server list and the system config to report their failures");
+            }
+        }
+
+        [Fact]
         public void ApplyPostsThePortAndTheEnabledState()
         {
             using (var s = new Session())
@@ -159,6 +171,11 @@ namespace WebServerConfig.Tests
                     c._addVirtualHostButton.PerformClick();
                     Assert.Equal("NewVirtualHost_2", settings.VirtualHosts[1].Name);
                     Assert.Equal(8083, settings.VirtualHosts[1].Port);
+
+                    // A new host skips the server's own port.
+                    c._applicationPortTextBox.Text = "8084";
+                    c._addVirtualHostButton.PerformClick();
+                    Assert.Equal(8085, settings.VirtualHosts[2].Port);
                 });
             }
         }

@@ -20,11 +20,12 @@ namespace WebServerConfig.Tests
         {
             using (var s = new Session())
             {
-                var cert = s.CreateCertificate("Test Cert");
+                // Form syntax in a value stays part of that value.
+                var cert = s.CreateCertificate("Test Cert", "R&D = 100%");
                 var installed = s.Service.Certificates.Single();
                 s.Ui(() =>
                 {
-                    Assert.Equal("Test Org", cert.OrganizationName);
+                    Assert.Equal("R&D = 100%", cert.OrganizationName);
                     Assert.Equal(installed.CertificatePath, cert.CertificatePath);
                     Assert.Equal(installed.KeyPath, cert.KeyPath);
                     Assert.StartsWith("-----BEGIN CERTIFICATE-----", cert.CertificateText);
@@ -67,11 +68,12 @@ namespace WebServerConfig.Tests
         {
             using (var s = new Session())
             {
-                var csr = s.CreateCsr("Test Request");
+                var csr = s.CreateCsr("Test Request", "R&D = 100%");
                 s.Ui(() =>
                 {
-                    Assert.Equal("Test Org", csr.OrganizationName);
+                    Assert.Equal("R&D = 100%", csr.OrganizationName);
                     Assert.StartsWith("-----BEGIN CERTIFICATE REQUEST-----", csr.CsrText);
+                    Assert.EndsWith("-----END CERTIFICATE REQUEST-----", csr.CsrText);
                     Assert.Contains(csr, s.Control._ssCsrListBox.Items.Cast<object>());
                 });
                 Assert.Equal("Test Request", s.Service.Requests.Single().CommonName);
@@ -115,8 +117,11 @@ namespace WebServerConfig.Tests
                     c._installCertificateButton.PerformClick();
                 });
                 s.Until(() => s.Servers.OpenCsrList.Count == 0, "the request to leave the list");
+                // Its serial number does not fit an int; the dates after it are still read.
                 s.Until(() => s.Servers.CertificateList.Any(x => x.CommonName == "Signed Request" && x.CertificateText != null),
                     "the installed certificate");
+                s.Until(() => (s.Servers.CertificateList.Single().NotAfter - s.Servers.CertificateList.Single().NotBefore).Days == 90,
+                    "the installed certificate's dates");
                 Assert.Empty(s.Service.Requests);
                 Assert.Equal("Signed Request", s.Service.Certificates.Single().CommonName);
             }
@@ -192,7 +197,7 @@ namespace WebServerConfig.Tests
                 caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
                 using (var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1)))
                 {
-                    return request.Create(ca, DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddDays(90), new byte[] { 1, 2, 3, 4 });
+                    return request.Create(ca, DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddDays(90), new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9 });
                 }
             }
         }

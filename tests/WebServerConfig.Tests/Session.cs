@@ -54,17 +54,25 @@ namespace WebServerConfig.Tests
         /// </summary>
         public void Restart(string[] permissions)
         {
-            Application.OpenPage(new Uri("http://127.0.0.1:" + _port + "/"));
-            NIAuthenticator.Instance.Permissions = permissions.Select(p => new Permission(p)).ToArray();
-            MessageBox.ClearShown();
-            var app = Application.Start(() => new App());
-            Control = Ui(() => (WebServerConfigControl)app.RootVisual);
+            Open(permissions);
             Until(() => Servers.SystemWebServerSettings.OriginalModel != null
                 && Servers.ApplicationWebServerSettings.OriginalModel != null
                 && Servers.ApplicationWebServer64Settings.OriginalModel != null
                 && Servers.ApplicationWebServerSettings.IsEnabled == Service.GetServer("Application").Enabled
                 && Servers.SystemWebServerSettings.SSLServiceEnabled
                 && (!permissions.Contains("GetWSAPIKey") || Control._accessId.Text != ""), "the app's start");
+        }
+
+        /// <summary>
+        /// Opens the page again, signs in with the permissions given and starts App, without waiting.
+        /// </summary>
+        public void Open(string[] permissions)
+        {
+            Application.OpenPage(new Uri("http://127.0.0.1:" + _port + "/"));
+            NIAuthenticator.Instance.Permissions = permissions.Select(p => new Permission(p)).ToArray();
+            MessageBox.ClearShown();
+            var app = Application.Start(() => new App());
+            Control = Ui(() => (WebServerConfigControl)app.RootVisual);
         }
 
         public void Ui(Action action)
@@ -136,16 +144,16 @@ namespace WebServerConfig.Tests
             Assert.Empty(Ui(() => ChildWindow.OpenWindows));
         }
 
-        public CertificateViewModel CreateCertificate(string commonName)
+        public CertificateViewModel CreateCertificate(string commonName, string organization = "Test Org")
         {
-            FillNewCertificateDialog(Control._newSscButton, commonName, "Test Org", true);
+            FillNewCertificateDialog(Control._newSscButton, commonName, organization, true);
             Until(() => Servers.CertificateList.Any(c => c.CommonName == commonName && c.CertificateText != null), "the new certificate");
             return Ui(() => Servers.CertificateList.Single(c => c.CommonName == commonName));
         }
 
-        public OpenCsrViewModel CreateCsr(string commonName)
+        public OpenCsrViewModel CreateCsr(string commonName, string organization = "Test Org")
         {
-            FillNewCertificateDialog(Control._addCsrButton, commonName, "Test Org", true);
+            FillNewCertificateDialog(Control._addCsrButton, commonName, organization, true);
             Until(() => Servers.OpenCsrList.Any(c => c.CommonName == commonName && c.CsrText != null), "the new signing request");
             return Ui(() => Servers.OpenCsrList.Single(c => c.CommonName == commonName));
         }
