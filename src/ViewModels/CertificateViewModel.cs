@@ -38,11 +38,11 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
             
             // The dispatcher, request and parent view model travel in the async state, because the
             // static callback has no other access to them.
-            request.BeginGetResponse(GetCertificatesCompleted, new CertCompleteArgs { Ticket = dispatcher, Request = request, Parent = parentVM });
+            request.BeginGetResponse(GetCertificatesCompleted, new CertCompleteArgs { Dispatcher = dispatcher, Request = request, Parent = parentVM });
         }
 
         public class CertCompleteArgs{
-            public Dispatcher    Ticket {get;set;}
+            public Dispatcher    Dispatcher {get;set;}
             public WebRequest    Request {get;set;}
             public WebServers    Parent {get;set;}
         }
@@ -55,7 +55,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         {
             CertCompleteArgs args = asyncResult.AsyncState as CertCompleteArgs;
             WebRequest request = args.Request;
-            Dispatcher  dispatcher = args.Ticket;
+            Dispatcher  dispatcher = args.Dispatcher;
             WebServers webServers = args.Parent;
 
             Stream stream = null;

@@ -22,7 +22,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         /// </summary>
         public class CsrCompleteArgs
         {
-            public Dispatcher Ticket { get; set; }
+            public Dispatcher Dispatcher { get; set; }
             public WebRequest Request { get; set; }
             public WebServers Parent { get; set; }
         }
@@ -54,7 +54,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
             WebRequest openCsrRequest = authenticator.CreateWebRequest(openCsrUri);
 
             CsrCompleteArgs args = new CsrCompleteArgs();
-            args.Ticket = dispatcher;
+            args.Dispatcher = dispatcher;
             args.Request = openCsrRequest;
             args.Parent = parentVM;
 
@@ -71,7 +71,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
             // Get the necessary args back out
             CsrCompleteArgs args = asyncResult.AsyncState as CsrCompleteArgs;
             WebRequest openCsrRequest = args.Request;
-            Dispatcher postDispatcher = args.Ticket;
+            Dispatcher postDispatcher = args.Dispatcher;
             WebServers webServersVM = args.Parent;
 
             Stream responseStream = null;
