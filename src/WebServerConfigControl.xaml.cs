@@ -416,7 +416,7 @@ namespace NationalInstruments.Web.WebServerConfig
             {
                 try
                 {
-                    var resp = (HttpWebResponse)req.EndGetResponse(ar);
+                    var resp = req.EndGetResponse(ar);
                     using (var responseStream = resp.GetResponseStream()) 
                     {
                         var aes = new AesManaged { Key = (new SHA256Managed()).ComputeHash(key) };

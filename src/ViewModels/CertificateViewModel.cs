@@ -112,7 +112,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         static private void InitializeCertificates(string result, WebServers webServersVM, Dispatcher dispatcher, bool success)
         {
             // Parsed certificates are appended to the existing list; nothing here clears it first.
-            ObservableCollection<CertificateViewModel> certViewModels = webServersVM.CertificateList as ObservableCollection<CertificateViewModel>;
+            ObservableCollection<CertificateViewModel> certViewModels = webServersVM.CertificateList;
 
             int expectedNumCerts = 0;
             String[] deliminatorNumCertsPreceeded = new String[] { "CertificateInstance" };

@@ -96,10 +96,8 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
             catch (WebException webException)
             {
                 HttpWebResponse webResponse = webException.Response as HttpWebResponse;
-                string errorMessage = webException.Message;
                 if (webResponse != null)
                 {
-                    System.Net.HttpStatusCode statusCode = webResponse.StatusCode;
                     Stream errorResult = webResponse.GetResponseStream();
                     if (null != errorResult)
                     {

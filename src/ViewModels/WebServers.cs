@@ -724,8 +724,6 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                     // Check that the web response is not NULL
                     if (errorResp != null)
                     {
-                        // StatusCode
-                        var statusCode = errorResp.StatusCode;
                         // Get Response stream
                         Stream errorStream = errorResp.GetResponseStream();
                         // NULL check is needed, when server is shutdown
@@ -894,8 +892,6 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                     // Check that the web response is not NULL
                     if (errorResp != null)
                     {
-                        // StatusCode
-                        var statusCode = errorResp.StatusCode;
                         // Get Response stream
                         Stream errorStream = errorResp.GetResponseStream();
                         // NULL check is needed, when server is shutdown
