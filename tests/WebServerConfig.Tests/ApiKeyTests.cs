@@ -8,7 +8,7 @@ namespace WebServerConfig.Tests
     using Xunit;
 
     /// <summary>
-    /// The web services API key jobs J12-J15.
+    /// Fetching, applying, generating, pasting and reverting the web services API keys.
     /// </summary>
     public class ApiKeyTests
     {

@@ -10,7 +10,7 @@ namespace WebServerConfig.Tests
     using Xunit;
 
     /// <summary>
-    /// J1 and the application web server jobs J3-J6.
+    /// The start and the application web server settings: port, enabled state, bitness and virtual hosts.
     /// </summary>
     public class ApplicationServerTests
     {

@@ -11,7 +11,7 @@ namespace WebServerConfig.Tests
     using Xunit;
 
     /// <summary>
-    /// The certificate jobs: J7-J11 and system SSL (J2).
+    /// Certificates, signing requests and the system web server's SSL settings.
     /// </summary>
     public class CertificateTests
     {
