@@ -264,16 +264,8 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
             WebRequest sslStateRequest = _authClient.CreateWebRequest(new Uri(App.HttpScheme + App.ServerIP + "/LVWSSysAdmin/SSLInstalled"));
             sslStateRequest.BeginGetResponse(delegate(IAsyncResult asyncResult)
             {
-                WebResponse response;
-                try
-                {
-                    response = sslStateRequest.EndGetResponse(asyncResult);
-                }
-                catch (WebException webException)
-                {
-                    HandleWebException(webException);
-                    return;
-                }
+                WebResponse response = EndGetResponseOrReport(sslStateRequest, asyncResult);
+                if (response == null) return;
                 Stream responseStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(responseStream);
 
@@ -316,6 +308,23 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         }
 
         /// <summary>
+        /// Ends one of the start-up requests. A failed request is reported through
+        /// HandleWebException and gives null, so its callback stops there.
+        /// </summary>
+        WebResponse EndGetResponseOrReport(WebRequest request, IAsyncResult asyncResult)
+        {
+            try
+            {
+                return request.EndGetResponse(asyncResult);
+            }
+            catch (WebException webException)
+            {
+                HandleWebException(webException);
+                return null;
+            }
+        }
+
+        /// <summary>
         /// Looks at the list of web servers on the machine to determine what webservers are installed and running.
         /// </summary>
         void GetInstalledWebServers()
@@ -324,16 +333,8 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                 new Uri(App.HttpScheme + App.ServerIP + "/LVWSSysAdmin/WebServers"));
             installedWebServersRequest.BeginGetResponse(delegate(IAsyncResult asyncResult)
             {
-                WebResponse response;
-                try
-                {
-                    response = installedWebServersRequest.EndGetResponse(asyncResult);
-                }
-                catch (WebException webException)
-                {
-                    HandleWebException(webException);
-                    return;
-                }
+                WebResponse response = EndGetResponseOrReport(installedWebServersRequest, asyncResult);
+                if (response == null) return;
                 Stream responseStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(responseStream);
                 string responseString = sr.ReadToEnd();
@@ -493,15 +494,8 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                 WebRequest configRequest = _authClient.CreateWebRequest(new Uri(App.HttpScheme + App.ServerIP + "/LVWSSysAdmin/WebServers/System/Config"));
                 configRequest.BeginGetResponse(delegate(IAsyncResult asyncResult)
                 {
-                    try
-                    {
-                        response = configRequest.EndGetResponse(asyncResult);
-                    }
-                    catch (WebException webException)
-                    {
-                        HandleWebException(webException);
-                        return;
-                    }
+                    response = EndGetResponseOrReport(configRequest, asyncResult);
+                    if (response == null) return;
                     responseStream = response.GetResponseStream();
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(Models.WebServerConfigModel));
                     Models.WebServerConfigModel model = xmlSerializer.Deserialize(responseStream) as Models.WebServerConfigModel;
