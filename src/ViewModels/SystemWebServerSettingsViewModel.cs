@@ -59,13 +59,9 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
             IsEnabled = true;
 
             // With no hosts, or none matching, SSL is off.
-            if (model.VirtualHost == null || model.VirtualHost.Length == 0)
+            SSLEnabled = false;
+            if (model.VirtualHost != null)
             {
-                SSLEnabled = false;
-            }
-            else
-            {
-                SSLEnabled = false;
                 foreach (var virtualHost in model.VirtualHost)
                 {
                     // The first SSL-enabled host on 3581 wins. The loop stops there whether or not
